@@ -1,0 +1,8 @@
+namespace RalneRex.Src.Database.Repository;
+
+public enum TrackingMode
+{
+    Track,
+    NoTracking,
+    NoTrackingWithIdentityResolution
+}

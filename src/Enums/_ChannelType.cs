@@ -1,0 +1,5 @@
+namespace RalneRex.Src.Enums;
+
+public enum _ChannelType
+{
+}

@@ -1,0 +1,7 @@
+namespace RalneRex.Src.Enums;
+
+public enum _CriticalLevel
+{
+    Zero = 0,
+    Five = 5
+}

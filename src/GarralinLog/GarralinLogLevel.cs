@@ -1,0 +1,6 @@
+namespace RalneRex.Src.GarralinLog;
+
+public enum GarralinLogLevel
+{
+    Exception
+}
