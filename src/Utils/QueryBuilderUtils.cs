@@ -39,7 +39,7 @@ public class QueryBuilderUtils
                 .Where(a => IsEndPredicate(a))
                 .Where(a => !string.IsNullOrWhiteSpace(a.Value))
                 .Select(a =>
-                    FormatCondition(a, "<=", endDate.Value.ToString("yyyy-MM-dd HH:mm:ss.fff"))
+                    FormatCondition(a, "<=", endDate.Value.AddDays(1).AddTicks(-1).ToString("yyyy-MM-dd HH:mm:ss.fffffff"))
                 )
                 .ToList()
             : new List<string>();
@@ -49,7 +49,7 @@ public class QueryBuilderUtils
             .Select(a =>
             {
                 var val = a.Value.ToLower().Trim().Split(',');
-                return string.Join(" || ", val.Select(v => $"{ExtractKey(a.Key)} == \"{v}\""));
+                return $"({string.Join(" || ", val.Select(v => $"{ExtractKey(a.Key)} == \"{v}\""))})";
             })
             .ToList();
         var finalQuery = equalsCondition

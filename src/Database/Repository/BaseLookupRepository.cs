@@ -27,10 +27,7 @@ namespace RalneRex.Src.Database.Repository
         {
             return _entities
                 .AsNoTracking()
-                .FirstOrDefaultAsync(
-                    entity => EqualityComparer<TKey>.Default
-                        .Equals(entity.Id, id),
-                    cancellationToken);
+                .FirstOrDefaultAsync(entity => entity.Id!.Equals(id), cancellationToken);
         }
     }
 }

@@ -195,12 +195,12 @@ public abstract class BaseRepository<TEntity, TKey, TContext> : IBaseRepository<
 
         baseQuery = this.ApplyIncludes(baseQuery, includes);
 
-        // Without sortBy, rows come oldest CreateDate first and sortDescending is ignored.
+        // Without sortBy, rows are ordered by CreateDate in the direction asked.
         IOrderedQueryable<TEntity> ordered;
         if (sortBy is not null)
             ordered = sortDescending ? baseQuery.OrderByDescending(sortBy) : baseQuery.OrderBy(sortBy);
         else
-            ordered = baseQuery.OrderBy(x => x.CreateDate);
+            ordered = sortDescending ? baseQuery.OrderByDescending(x => x.CreateDate) : baseQuery.OrderBy(x => x.CreateDate);
 
         var result = await ordered
             .Skip((int)(pageSize * (pageNumber - 1)))
