@@ -1,6 +1,7 @@
-namespace RalneRex.Src.GarralinLog;
-
-public enum GarralinLogLevel
+namespace RalneRex.Src.GarralinLog
 {
-    Exception
+    public enum GarralinLogLevel
+    {
+        Exception
+    }
 }

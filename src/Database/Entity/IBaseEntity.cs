@@ -3,8 +3,4 @@ namespace RalneRex.Src.Database.Entity;
 public interface IBaseEntity<TKey>
 {
     TKey Id { get; set; }
-
-    DateTime CreateDate { get; set; }
-
-    DateTime? ModifiedDate { get; set; }
 }
