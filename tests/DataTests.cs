@@ -32,7 +32,7 @@ public class DataTests
     [Fact]
     public async Task Writes_and_reads_go_through_the_unit_of_work()
     {
-        var before = DateTime.Now;
+        var before = DateTime.UtcNow;
         var fruit = new Category { Name = "fruit" };
         _products.Add(new Product { Name = "apple", Category = fruit });
         await _unitOfWork.SaveChangesAsync(None);
@@ -41,7 +41,7 @@ public class DataTests
 
         var apple = await _products.Get(p => p.Name == "apple", None, TrackingMode.Track, p => p.Category!);
         Assert.Equal("fruit", apple.Category!.Name);
-        Assert.InRange(apple.CreateDate, before, DateTime.Now);
+        Assert.InRange(apple.CreateDate, before, DateTime.UtcNow);
         Assert.Null(apple.ModifiedDate);
         apple.Name = "green apple";
         await _unitOfWork.SaveChangesAsync(None);
@@ -65,11 +65,11 @@ public class DataTests
     public async Task Listing_filters_pages_and_orders()
     {
         var added = await AddAsync("apple", "banana", "cherry", "apricot");
-        added[1].CreateDate = DateTime.Now.AddSeconds(-1);
-        added[2].CreateDate = DateTime.Now.AddDays(-1);
-        added[3].CreateDate = DateTime.Now.AddDays(-2);
+        added[1].CreateDate = DateTime.UtcNow.AddSeconds(-1);
+        added[2].CreateDate = DateTime.UtcNow.AddDays(-1);
+        added[3].CreateDate = DateTime.UtcNow.AddDays(-2);
         await _unitOfWork.SaveChangesAsync(None);
-        string Day(int days) => DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
+        string Day(int days) => DateTime.UtcNow.Date.AddDays(days).ToString("yyyy-MM-dd");
 
         async Task<string[]> List(Dictionary<string, string> filters) =>
             Names((await _products.GetListingWithPagination(QueryBuilderUtils.BuildQuery(filters), p => true, [], null, null, None)).Item1);
@@ -77,6 +77,8 @@ public class DataTests
         Assert.Equal(["apricot", "apple"], await List(new() { ["contains_Name"] = "ap", ["start_CreateDate"] = Day(-2), ["end_CreateDate"] = Day(0) }));
         Assert.Equal(["cherry"], await List(new() { ["or_Name"] = "cherry,apple", ["end_CreateDate"] = Day(-1) }));
         Assert.Equal(["banana", "apple"], await List(new() { ["start_CreateDate"] = Day(0) }));
+        Assert.Equal(["cherry", "apple"], await List(new() { ["list_Id"] = $"{added[0].Id},{added[2].Id}" }));
+        Assert.Empty(await List(new() { ["contains_Name"] = "\"" }));
 
         var (page, count) = await _products.GetListingWithPagination("", p => p.Name != "banana", [], 2, 2, None, sortBy: p => p.Name);
         Assert.Equal(["cherry"], Names(page));

@@ -25,7 +25,8 @@ public class UtilsTests
         });
 
         Assert.Equal(
-            "Name = N'O''Hara' AND CreateDate >= '2026-01-02' AND CreateDate <= '2026-01-05 23:59:59.997' AND Title LIKE N'%tea%'"
+            "Name = N'O''Hara' AND CreateDate >= '2026-01-02' AND CreateDate <= '2026-01-05 23:59:59.997' AND "
+            + @"Title LIKE N'%tea%' ESCAPE N'\'"
             + " AND Price >= 12500 AND Price <= 12.5 AND Status IN ('new', 'paid') AND Id IN ('1', '2')"
             + @" AND Code LIKE N'5\%\_%' ESCAPE N'\' AND Code LIKE N'%x' ESCAPE N'\' AND [Color] = 'red'",
             where);

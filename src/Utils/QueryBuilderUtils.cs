@@ -44,12 +44,12 @@ public class QueryBuilderUtils
                 .ToList()
             : new List<string>();
         var orCondition = filters
-            .Where(a => IsOrPredicate(a))
+            .Where(a => IsOrPredicate(a) || IsListPredicate(a))
             .Where(a => !string.IsNullOrWhiteSpace(a.Value))
             .Select(a =>
             {
                 var val = a.Value.ToLower().Trim().Split(',');
-                return $"({string.Join(" || ", val.Select(v => $"{ExtractKey(a.Key)} == \"{v}\""))})";
+                return $"({string.Join(" || ", val.Select(v => $"{ExtractKey(a.Key)} == \"{EscapeLiteral(v)}\""))})";
             })
             .ToList();
         var finalQuery = equalsCondition
@@ -72,6 +72,8 @@ public class QueryBuilderUtils
             .Replace("[", "\\[");
 
     private static string EscapeSql(string input) => input.Replace("'", "''");
+
+    private static string EscapeLiteral(string input) => input.Replace("\\", "\\\\").Replace("\"", "\\\"");
 
     private static bool IsSafeIdentifier(string name)
     {
@@ -132,7 +134,7 @@ public class QueryBuilderUtils
             else if (key.StartsWith("contains_"))
             {
                 var column = MapColumn(key[9..]);
-                whereClauses.Add($"{column} LIKE N'%{EscapeSql(value)}%'");
+                whereClauses.Add($"{column} LIKE N'%{EscapeLike(value)}%' ESCAPE N'\\'");
             }
             else if (key.StartsWith("min_"))
             {
@@ -190,7 +192,7 @@ public class QueryBuilderUtils
         var sb = new StringBuilder();
         foreach (var ch in input)
         {
-            if (ch is >= '0' and <= '9')
+            if (ch is >= '0' and <= '9' or '-')
             {
                 sb.Append(ch);
             }
@@ -245,9 +247,10 @@ public class QueryBuilderUtils
             {
                 var direction = o.Value?.ToUpper() == "DESC" ? "DESC" : "ASC";
                 return $"{o.Key} {direction}";
-            });
+            })
+            .ToList();
 
-        return "ORDER BY " + string.Join(", ", clauses);
+        return clauses.Count == 0 ? string.Empty : "ORDER BY " + string.Join(", ", clauses);
     }
 
     public static List<int> ParseIntegerList(string inputValue)
@@ -297,12 +300,12 @@ public class QueryBuilderUtils
     {
         var key = ExtractKey(filter.Key);
         return !wrapWithFunction
-            ? $"{key} {operatorSymbol} \"{value}\""
-            : $"{key}{operatorSymbol}(\"{value}\")";
+            ? $"{key} {operatorSymbol} \"{EscapeLiteral(value)}\""
+            : $"{key}{operatorSymbol}(\"{EscapeLiteral(value)}\")";
     }
 
     private static string ExtractKey(string rawKey) =>
-        rawKey.Contains('_') ? rawKey.Split('_')[1] : rawKey;
+        rawKey.Contains('_') ? rawKey.Split('_', 2)[1] : rawKey;
 
     #endregion Helpers
 }

@@ -53,7 +53,7 @@ public abstract class UnitOfWorkBase<TContext> : IUnitOfWorkBase, IDisposable wh
 
     public virtual async Task SaveChangesAsync(CancellationToken cancellationToken)
     {
-        DateTime utcTime = DateTime.Now;
+        DateTime utcTime = DateTime.UtcNow;
         DateTime localTime = DateTime.Now;
 
         var entries = _context.ChangeTracker.Entries()
