@@ -49,7 +49,7 @@ public class QueryBuilderUtils
             .Select(a =>
             {
                 var val = a.Value.ToLower().Trim().Split(',');
-                return $"({string.Join(" || ", val.Select(v => $"{ExtractKey(a.Key)} == \"{EscapeLiteral(v)}\""))})";
+                return $"({string.Join(" || ", val.Select(v => FormatCondition(a, "==", v)))})";
             })
             .ToList();
         var finalQuery = equalsCondition
