@@ -1,5 +1,3 @@
-using RalneRex.Src.Env;
-
 namespace RalneRex.Src.Env
 {
     /// <summary>
@@ -8,7 +6,7 @@ namespace RalneRex.Src.Env
     public static class EnvironmentInfo
     {
         public static string EnvironmentName { get; private set; } = default!;
-        public static bool IsProduction { get;private set; } = default!;
+        public static bool IsProduction { get; private set; }
 
         /// <summary>
         /// Overwrites both values.

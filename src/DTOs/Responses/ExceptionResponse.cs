@@ -1,5 +1,3 @@
-using RalneRex.Src.Exceptions;
-using RalneRex.Src.GarralinLog;
 using RalneRex.Src.Enums;
 
 namespace RalneRex.Src.DTOs.Responses

@@ -1,7 +1,5 @@
 using RalneRex.Src.Database.Entity;
 using Microsoft.EntityFrameworkCore;
-using System.Linq.Dynamic.Core;
-using System.Linq.Expressions;
 
 namespace RalneRex.Src.Database.Repository
 {
