@@ -163,8 +163,8 @@ public abstract class BaseRepository<TEntity, TKey, TContext> : IBaseRepository<
     {
         // Matching rows are loaded first and then marked deleted. Untracked rows get attached as
         // Deleted by RemoveRange.
-        var collections = await this.ApplyIncludes(this.ApplyTracking(tracking), includes).Where(predicate).ToListAsync(cancellationToken);
-        this.entities.RemoveRange(collections);
+        var matches = await this.ApplyIncludes(this.ApplyTracking(tracking), includes).Where(predicate).ToListAsync(cancellationToken);
+        this.entities.RemoveRange(matches);
     }
 
     public virtual async Task<Tuple<List<TEntity>, int>> GetListingWithPagination(

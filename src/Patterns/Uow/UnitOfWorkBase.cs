@@ -107,12 +107,11 @@ public abstract class UnitOfWorkBase<TContext> : IUnitOfWorkBase, IDisposable wh
     public async Task<List<T>> CallSPAsync<T>(BaseSPRequestDto dto, string spName, CancellationToken ct)
         where T : class
     {
-        var (@skip, @take, @where, @order) = this.BaseSp(dto);
+        var (skip, take, where, order) = this.CreateSpParameters(dto);
         var sql = "EXEC [dbo].[" + spName.Replace("]", "]]") + "] @Skip, @Take, @Where, @Order";
-        var list = await _context.Set<T>().FromSqlRaw(sql, [@skip, @take, @where, @order]).AsNoTracking().ToListAsync(ct);
-        return list;
+        return await _context.Set<T>().FromSqlRaw(sql, [skip, take, where, order]).AsNoTracking().ToListAsync(ct);
     }
-    private (SqlParameter skip, SqlParameter take, SqlParameter where, SqlParameter order) BaseSp(BaseSPRequestDto dto)
+    private (SqlParameter skip, SqlParameter take, SqlParameter where, SqlParameter order) CreateSpParameters(BaseSPRequestDto dto)
     {
         var skip = new SqlParameter("@Skip", dto.Skip ?? (object)DBNull.Value);
         var take = new SqlParameter("@Take", dto.Take ?? (object)DBNull.Value);
